@@ -262,6 +262,7 @@ namespace reader_capture
                     original.Height,
                     GraphicsUnit.Pixel,
                     imageAttributes);
+                imageAttributes.Dispose();
             }
 
             return newBitmap;
@@ -318,7 +319,8 @@ namespace reader_capture
             System.Console.WriteLine("UpdateForm()" + cursorPoint.ToString());
             // This draws past the Paint event, so BackgroundImage keeps showing the initial frame
             // whenever the form is repainted.
-            using (var bufferedGraphics = BufferedGraphicsManager.Current.Allocate(this.CreateGraphics(), this.DisplayRectangle))
+            using (var formGraphics = this.CreateGraphics())
+            using (var bufferedGraphics = BufferedGraphicsManager.Current.Allocate(formGraphics, this.DisplayRectangle))
             {
                 var graphics = bufferedGraphics.Graphics;
 
@@ -380,6 +382,8 @@ namespace reader_capture
 
                 graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
                 graphics.DrawString(message, textFont, textBrush, descriptionBoxRectangle.Left + 16, descriptionBoxRectangle.Top + 16);
+                textFont.Dispose();
+                originalFont.Dispose();
             }
 
             DrawLoupe(graphics: graphics, cursorPoint: cursorPoint);

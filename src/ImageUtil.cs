@@ -29,68 +29,73 @@ namespace reader_capture
 			}
 
 			Bitmap bitmap = Image.FromFile(filePath) as Bitmap;
-
-			// トリミング前サイズ保存
-			Size originalSize = new Size(bitmap.Width, bitmap.Height);
-
-			// 指定サイズトリミング
-			if (enablesFixedTrim)
+			try
 			{
-				if (trimWidthTop != 0 || trimWidthLeft != 0 || trimWidthBottom != 0 || trimWidthRight != 0)
+				// トリミング前サイズ保存
+				Size originalSize = new Size(bitmap.Width, bitmap.Height);
+
+				// 指定サイズトリミング
+				if (enablesFixedTrim)
 				{
-					Bitmap trimmed = ImageUtil.TrimBitmap(bitmap, trimWidthTop, trimWidthLeft, trimWidthBottom, trimWidthRight);
+					if (trimWidthTop != 0 || trimWidthLeft != 0 || trimWidthBottom != 0 || trimWidthRight != 0)
+					{
+						Bitmap trimmed = ImageUtil.TrimBitmap(bitmap, trimWidthTop, trimWidthLeft, trimWidthBottom, trimWidthRight);
+						bitmap.Dispose();
+						bitmap = trimmed;
+					}
+				}
+
+				// 背景色トリミング
+				if (enablesAutoTrim)
+				{
+					// 余白色取得
+					Color bgColor = bitmap.GetPixel(0, 0);
+					Rectangle r = GetCropRect(bitmap, bgColor);
+
+					// 余白削除
+					Bitmap trimmed = bitmap.Clone(r, bitmap.PixelFormat);
 					bitmap.Dispose();
 					bitmap = trimmed;
 				}
+
+				if (originalSize.Width != bitmap.Width || originalSize.Height != bitmap.Height)
+				{
+					bitmap.Save(filePath, System.Drawing.Imaging.ImageFormat.Png);
+				}
 			}
-
-			// 背景色トリミング
-			if (enablesAutoTrim)
+			finally
 			{
-				// 余白色取得
-				Color bgColor = bitmap.GetPixel(0, 0);
-				Rectangle r = GetCropRect(bitmap, bgColor);
-
-				// 余白削除
-				Bitmap trimmed = bitmap.Clone(r, bitmap.PixelFormat);
 				bitmap.Dispose();
-				bitmap = trimmed;
 			}
-
-			if (originalSize.Width != bitmap.Width || originalSize.Height != bitmap.Height)
-			{
-				bitmap.Save(filePath, System.Drawing.Imaging.ImageFormat.Png);
-			}
-			bitmap.Dispose();
 		}
 
 
 		// 左右に分割
 		public static void SpritImageFileIntoLeftAndRight(String filePath, String leftFilePath, String rightFilePath) {
-			Bitmap bitmap = Image.FromFile(filePath) as Bitmap;
-
-			if (bitmap.Width == 1)
+			using (Bitmap bitmap = Image.FromFile(filePath) as Bitmap)
 			{
-				// 幅1px以下の時は分割しない
-				bitmap.Save(leftFilePath, System.Drawing.Imaging.ImageFormat.Png);
-				bitmap.Save(rightFilePath, System.Drawing.Imaging.ImageFormat.Png);
-			}
-			else {
-				// 左側画像保存
-				using (Bitmap leftPageBitmap = bitmap.Clone(
-					new Rectangle(0, 0, bitmap.Width / 2, bitmap.Height), bitmap.PixelFormat))
+				if (bitmap.Width == 1)
 				{
-					leftPageBitmap.Save(leftFilePath, System.Drawing.Imaging.ImageFormat.Png);
+					// 幅1px以下の時は分割しない
+					bitmap.Save(leftFilePath, System.Drawing.Imaging.ImageFormat.Png);
+					bitmap.Save(rightFilePath, System.Drawing.Imaging.ImageFormat.Png);
 				}
+				else {
+					// 左側画像保存
+					using (Bitmap leftPageBitmap = bitmap.Clone(
+						new Rectangle(0, 0, bitmap.Width / 2, bitmap.Height), bitmap.PixelFormat))
+					{
+						leftPageBitmap.Save(leftFilePath, System.Drawing.Imaging.ImageFormat.Png);
+					}
 
-				// 右側画像保存
-				using (Bitmap rightPageBitmap = bitmap.Clone(new Rectangle(
-					bitmap.Width / 2, 0, bitmap.Width - bitmap.Width / 2, bitmap.Height), bitmap.PixelFormat))
-				{
-					rightPageBitmap.Save(rightFilePath, System.Drawing.Imaging.ImageFormat.Png);
+					// 右側画像保存
+					using (Bitmap rightPageBitmap = bitmap.Clone(new Rectangle(
+						bitmap.Width / 2, 0, bitmap.Width - bitmap.Width / 2, bitmap.Height), bitmap.PixelFormat))
+					{
+						rightPageBitmap.Save(rightFilePath, System.Drawing.Imaging.ImageFormat.Png);
+					}
 				}
 			}
-			bitmap.Dispose();
 		}
 
 
