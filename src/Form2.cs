@@ -317,6 +317,9 @@ namespace reader_capture
         private void UpdateForm(Rectangle? selectionRectangle, Point cursorPoint)
         {
             System.Console.WriteLine("UpdateForm()" + cursorPoint.ToString());
+            // Under Mono, FormClosed runs inside Close and releases the bitmaps, so the move that
+            // Enter and Esc replay after a click that closed the form has nothing to draw.
+            if (backgroundBitmap == null) return;
             // This draws past the Paint event, so BackgroundImage keeps showing the initial frame
             // whenever the form is repainted.
             using (var formGraphics = this.CreateGraphics())
