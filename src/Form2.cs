@@ -407,25 +407,25 @@ namespace reader_capture
             var loupeTopLeftY = cursorPoint.Y - loupeHeight / 2;
             // The guide lines sit at X-5 and X+4, leaving an 8-pixel band between them, the width
             // of one magnified source pixel.
-            var topLineRightX = ((cursorPoint.X - 4) - 1);
-            var bottomLineRightX = (topLineRightX + 8) + 1;
-            var leftLineTopY = ((cursorPoint.Y - 4) - 1);
-            var rightLineTopY = (leftLineTopY + 8) + 1;
-            var cursorPointTopLeft = new Rectangle(x: cursorPointTopLeftX, y: cursorPointTopLeftY, width: 24, height: 24);
+            var leftLineX = ((cursorPoint.X - 4) - 1);
+            var rightLineX = (leftLineX + 8) + 1;
+            var topLineY = ((cursorPoint.Y - 4) - 1);
+            var bottomLineY = (topLineY + 8) + 1;
+            var loupeSource = new Rectangle(x: cursorPointTopLeftX, y: cursorPointTopLeftY, width: 24, height: 24);
             var loupeDestination = new Rectangle(x: loupeTopLeftX, y: loupeTopLeftY, width: loupeWidth, height: loupeHeight);
 
             graphics.DrawImage(
                 image: screenBitmap,
                 destRect: loupeDestination,
-                srcRect: cursorPointTopLeft,
+                srcRect: loupeSource,
                 srcUnit: GraphicsUnit.Pixel);
 
             using (var pen = new Pen(Color.Red, 1))
             {
-                graphics.DrawLine(pen, x1: topLineRightX, y1: loupeTopLeftY, x2: topLineRightX, y2: loupeTopLeftY + loupeHeight);
-                graphics.DrawLine(pen, x1: bottomLineRightX, y1: loupeTopLeftY, x2: bottomLineRightX, y2: loupeTopLeftY + loupeHeight);
-                graphics.DrawLine(pen, x1: loupeTopLeftX, y1: leftLineTopY, x2: loupeTopLeftX + loupeWidth, y2: leftLineTopY);
-                graphics.DrawLine(pen, x1: loupeTopLeftX, y1: rightLineTopY, x2: loupeTopLeftX + loupeWidth, y2: rightLineTopY);
+                graphics.DrawLine(pen, x1: leftLineX, y1: loupeTopLeftY, x2: leftLineX, y2: loupeTopLeftY + loupeHeight);
+                graphics.DrawLine(pen, x1: rightLineX, y1: loupeTopLeftY, x2: rightLineX, y2: loupeTopLeftY + loupeHeight);
+                graphics.DrawLine(pen, x1: loupeTopLeftX, y1: topLineY, x2: loupeTopLeftX + loupeWidth, y2: topLineY);
+                graphics.DrawLine(pen, x1: loupeTopLeftX, y1: bottomLineY, x2: loupeTopLeftX + loupeWidth, y2: bottomLineY);
             }
         }
 
