@@ -85,11 +85,10 @@ namespace reader_capture
             initialBitmap = new Bitmap(backgroundBitmap.Width, backgroundBitmap.Height);
             using (var graphics = Graphics.FromImage(initialBitmap))
             {
-                var cursorPoint = new Point(Cursor.Position.X, Cursor.Position.Y);
                 Draw(
                     graphics: graphics,
                     selectionRectangle: PointsToRect(startPoint, endPoint),
-                    cursorPoint: cursorPoint,
+                    cursorPoint: Cursor.Position,
                     message: GetMessage());
             }
             // This frame covers the first paint before any mouse move. Later frames go straight to
@@ -345,7 +344,7 @@ namespace reader_capture
 
             graphics.DrawImage(backgroundBitmap, 0, 0);
 
-            if (selectionRectangle.HasValue == true)
+            if (selectionRectangle.HasValue)
             {
                 using (var brush = new SolidBrush(Color.FromArgb(128, 255, 0, 0)))
                 {
@@ -449,9 +448,7 @@ namespace reader_capture
                 // state machine steps exactly as it does for a real left click. The move
                 // afterwards redraws with the new message.
                 case Keys.Return:
-                    var currentCursorX = Cursor.Position.X;
-                    var currentCursorY = Cursor.Position.Y;
-                    var leftClickArgs = new MouseEventArgs(MouseButtons.Left, 1, currentCursorX, currentCursorY, 0);
+                    var leftClickArgs = new MouseEventArgs(MouseButtons.Left, 1, Cursor.Position.X, Cursor.Position.Y, 0);
                     Form2_MouseDown(this, leftClickArgs);
                     Form2_MouseUp(this, leftClickArgs);
                     Form2_MouseClick(this, leftClickArgs);
@@ -460,9 +457,7 @@ namespace reader_capture
                 // Only the click is replayed, because MouseDown and MouseUp ignore every button
                 // but the left.
                 case Keys.Escape:
-                    var currentCursorX2 = Cursor.Position.X;
-                    var currentCursorY2 = Cursor.Position.Y;
-                    var rightClickArgs = new MouseEventArgs(MouseButtons.Right, 1, currentCursorX2, currentCursorY2, 0);
+                    var rightClickArgs = new MouseEventArgs(MouseButtons.Right, 1, Cursor.Position.X, Cursor.Position.Y, 0);
                     Form2_MouseClick(this, rightClickArgs);
                     Form2_MouseMove(this, rightClickArgs);
                     break;
@@ -474,9 +469,7 @@ namespace reader_capture
         /// </summary>
         private void MoveMouseCursor(int dx, int dy)
         {
-            var currentCursorX = Cursor.Position.X;
-            var currentCursorY = Cursor.Position.Y;
-            Cursor.Position = new Point(currentCursorX + dx, currentCursorY + dy);
+            Cursor.Position = new Point(Cursor.Position.X + dx, Cursor.Position.Y + dy);
         }
 
         private System.ComponentModel.IContainer components = null;
