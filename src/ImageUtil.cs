@@ -71,7 +71,7 @@ namespace reader_capture
 
 
 		// 左右に分割
-		public static void SpritImageFileIntoLeftAndRight(String filePath, String leftFilePath, String rightFilePath) {
+		public static void SplitImageFileIntoLeftAndRight(String filePath, String leftFilePath, String rightFilePath) {
 			using (Bitmap bitmap = Image.FromFile(filePath) as Bitmap)
 			{
 				if (bitmap.Width == 1)
